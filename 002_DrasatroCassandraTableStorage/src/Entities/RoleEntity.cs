@@ -1,0 +1,24 @@
+using Cassandra.Data.Linq;
+
+namespace Drasatro.CassandraTableStorage.Entities
+{
+    [Table("role_entity"), AllowFiltering]
+    public class RoleEntity
+    {
+        [PartitionKey(0)]
+        [Column("role_name")]
+        public string RoleName
+        {
+            get;
+            set;
+        }
+
+        [ClusteringKey(1), Column("application_name")]
+        public string ApplicationName
+        {
+            get;
+            set;
+        }
+
+    }
+}

@@ -1,0 +1,36 @@
+using System.Linq;
+using System.Net;
+using System.Net.Mail;
+using System.Threading;
+using System.Security.Policy;
+
+namespace Drasatro.EmailSenders
+{
+    public class EmailSender : IEmailSender
+    {
+        public void SendAsyncEmail(string from, string to, string password, string subject, string body)
+        {
+            Thread thread = new Thread(()=> { SendEmail(to, from, password, subject, body); });
+            thread.IsBackground = true;
+            thread.Start();
+            
+        }
+        private void SendEmail(string to, string from, string password, string subject, string body)
+        {
+            using (MailMessage message = new MailMessage(from, to))
+            {
+                message.Subject = subject;
+                message.Body = body;
+                message.IsBodyHtml = false;
+                SmtpClient client = new SmtpClient("smtp.gmail.com");
+                client.EnableSsl = true;
+                NetworkCredential mailAuthentication = new NetworkCredential("mailsenderaccount", password);
+                client.UseDefaultCredentials = true;
+                client.Credentials = mailAuthentication;
+                client.Port = 587;
+                client.EnableSsl = true;
+                client.Send(message);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Drasatro.WebPages.Account
+{
+    public partial class ChangePassword
+    {
+        protected global::System.Web.UI.WebControls.ChangePassword ChangeUserPassword;
+    }
+}

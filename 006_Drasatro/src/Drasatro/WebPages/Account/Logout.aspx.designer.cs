@@ -1,0 +1,7 @@
+namespace Drasatro.WebPages.Account
+{
+    public partial class Logout
+    {
+        protected global::System.Web.UI.WebControls.Button ContinueButton;
+    }
+}
