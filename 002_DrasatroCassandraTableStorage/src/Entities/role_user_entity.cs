@@ -3,7 +3,6 @@
  * mapping attributes.
  */
 using Drasatro.CassandraTableStorage;
-using Drasatro.CassandraTableStorage.Configuration;
 using Cassandra.Data.Linq;
 
 namespace Drasatro.CassandraTableStorage.Entities

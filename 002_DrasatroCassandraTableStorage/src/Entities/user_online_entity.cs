@@ -4,7 +4,6 @@
  */
 using System;
 using Drasatro.CassandraTableStorage;
-using Drasatro.CassandraTableStorage.Configuration;
 using Cassandra.Data.Linq;
 
 namespace Drasatro.CassandraTableStorage.Entities

@@ -3,18 +3,18 @@ using Cassandra.Data.Linq;
 namespace Drasatro.CassandraTableStorage.Entities
 {
     [Table("role_entity"), AllowFiltering]
-    public class RoleEntity
+    public class role_entity
     {
         [PartitionKey(0)]
         [Column("role_name")]
-        public string RoleName
+        public string role_name
         {
             get;
             set;
         }
 
         [ClusteringKey(1), Column("application_name")]
-        public string ApplicationName
+        public string application_name
         {
             get;
             set;

@@ -4,16 +4,16 @@ using Cassandra.Data.Linq;
 namespace Drasatro.CassandraTableStorage.Entities
 {
 	[Table("user_entity"), AllowFiltering]
-    public class UserEntity : TableServiceEntity
+    public class user_entity : TableServiceEntity
     {
-        public UserEntity(string partitionKey)
+        public user_entity(string partitionKey)
             : base(partitionKey
             )
         {
 
         }
 
-        public UserEntity()
+        public user_entity()
             : this(Guid.NewGuid().ToString())
         {
 

@@ -4,7 +4,7 @@ using Cassandra.Data.Linq;
 namespace Drasatro.CassandraTableStorage.Entities
 {
 	[Table("session_state_entity"), AllowFiltering]
-	public class SessionStateEntity 
+	public class session_state_entity 
 	{
 		[PartitionKey(0), Column("session_id")]
 		public virtual string SessionId 
