@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Mail;
@@ -22,10 +23,9 @@ namespace Drasatro.EmailSenders
                 message.Subject = subject;
                 message.Body = body;
                 message.IsBodyHtml = false;
-                SmtpClient client = new SmtpClient("smtp.gmail.com");
+                SmtpClient client = new SmtpClient(ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.gmail.com");
                 client.EnableSsl = true;
                 NetworkCredential mailAuthentication = new NetworkCredential("mailsenderaccount", password);
-                client.UseDefaultCredentials = true;
                 client.Credentials = mailAuthentication;
                 client.Port = 587;
                 client.EnableSsl = true;

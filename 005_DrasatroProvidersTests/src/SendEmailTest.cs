@@ -1,10 +1,12 @@
 /*
  * Builds an HTML account-lockout notice and hands it to the e-mail sender. The notice has a
  * subject line, an explanation, an unlock link that carries the provider key as its Id query
- * value, and a closing signature. The test always ends in Assert.Fail, so it never reports a pass,
- * and delivery must be checked in the mailbox by hand.
+ * value, and a closing signature. The test passes once the message reaches the mailbox of the
+ * SMTP stand-in (stubs/smtp-stub.sh exports it as SMTP_MAILBOX).
  */
 using System;
+using System.IO;
+using System.Linq;
 using System.Text;
 using NUnit.Framework;
 using Drasatro.EmailSenders;
@@ -38,10 +40,18 @@ namespace Drasatro.ProvidersTests
             String from = "provider.sender@mail.example";
             String password = "<password>";
             IEmailSender sender = new EmailSender();
-            // The sender address is also the recipient, so the message lands in the mailbox named
-            // in the failure text below.
+            string mailbox = Environment.GetEnvironmentVariable("SMTP_MAILBOX");
+            string[] before = Directory.GetFiles(mailbox), added = new string[0];
+            // The sender address is also the recipient.
             sender.SendAsyncEmail(from, "provider.sender@mail.example", password, "Unlock your MyApp account", body.ToString());
-            Assert.Fail("Check provider.sender@mail.example mail box");
+            // The send runs on a background thread: wait up to 10 s for the message to land.
+            for (int i = 0; i < 100 && added.Length == 0; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                added = Directory.GetFiles(mailbox).Except(before).ToArray();
+            }
+            Assert.AreEqual(1, added.Length);
+            StringAssert.Contains("Subject: Unlock your MyApp account", File.ReadAllText(added[0]));
 
         }
     }
