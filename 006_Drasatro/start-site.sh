@@ -1,0 +1,18 @@
+#!/bin/bash
+# Serves the site on http://127.0.0.1:8080/ after a build (dotnet build Drasatro.sln): the SMTP
+# stand-in on 127.0.0.1:587, fastcgi-mono-server4 on 127.0.0.1:9000 and nginx in front of it.
+# Its state (logs, the stand-in's mailbox) goes to .run/site; Ctrl-C stops all three.
+set -e
+root=$(cd "$(dirname "$0")/.." && pwd)
+webroot=$root/006_Drasatro/src/Drasatro/WebPages
+state=$root/.run/site
+[ -f "$webroot/bin/Drasatro.dll" ] || { echo "build the site first: dotnet build Drasatro.sln" >&2; exit 1; }
+mkdir -p "$state/home" "$state/tmp" "$state/logs" "$state/temp"
+export HOME=$state/home TMPDIR=$state/tmp
+bash "$root/stubs/smtp-stub.sh" "$state/smtp"
+sed "s|WEBROOT|$webroot|" "$root/006_Drasatro/nginx.conf" >"$state/nginx.conf"
+fastcgi-mono-server4 /applications=/:"$webroot" /socket=tcp:127.0.0.1:9000 >"$state/logs/fastcgi.log" 2>&1 &
+fastcgi=$!
+trap 'kill $fastcgi $(cat "$state/smtp/smtp.pid") 2>/dev/null' EXIT
+echo "site: http://127.0.0.1:8080/About.aspx   mailbox: $state/smtp/mailbox"
+nginx -p "$state" -c "$state/nginx.conf" -g 'daemon off;'
