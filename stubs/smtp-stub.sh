@@ -11,6 +11,9 @@ if [ ! -f "$state/cert.pem" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
         -addext subjectAltName=DNS:localhost -keyout "$state/key.pem" -out "$state/cert.pem" 2>/dev/null
 fi
+# cert-sync files a certificate under its subject's hash and would drop a new one whose name an
+# older certificate for localhost already has, so that older one goes first.
+rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$state/cert.pem").0"
 cert-sync --user "$state/cert.pem" >/dev/null
 python3 "$(dirname "$0")/smtp_stub.py" "$state/mailbox" "$state/cert.pem" "$state/key.pem" >"$state/smtp.log" 2>&1 &
 echo $! >"$state/smtp.pid"
