@@ -958,6 +958,23 @@ namespace Drasatro.ProvidersTests
         }
 
         /// <summary>
+        /// Five wrong passwords (maxInvalidPasswordAttempts) lock the user out, so even the right
+        /// one fails until `UnlockUser`.
+        /// </summary>
+        [Test]
+        public void ValidateUser_LockedOutAfterMaxInvalidAttempts()
+        {
+            AddDefaultUser(_userName, _email);
+            for (int i = 0; i < 5; i++)
+                _providerMembership.ValidateUser(_userName, "pass");
+            Assert.IsFalse(_providerMembership.ValidateUser(_userName, _password));
+            Assert.IsTrue(_providerMembership.GetUser(_userName, false).IsLockedOut);
+            _providerMembership.UnlockUser(_userName);
+            Assert.IsTrue(_providerMembership.ValidateUser(_userName, _password));
+            _providerMembership.DeleteUser(_userName, true);
+        }
+
+        /// <summary>
         /// `use` is a prefix of every seeded name, yet validation must fail, so it matches names
         /// exactly, unlike `FindUsersByName`.
         /// </summary>

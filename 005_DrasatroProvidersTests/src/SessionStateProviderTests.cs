@@ -215,6 +215,26 @@ namespace Drasatro.ProvidersTests
             _providerSession.RemoveItem(_context, sessionId, lockId, newStoreData);
         }
 
+        /// <summary>
+        /// A locked item can't be taken again, and the items stored on release come back.
+        /// </summary>
+        [Test]
+        public void SetAndReleaseItemExclusive_ItemsRoundTrip()
+        {
+            _providerSession.CreateUninitializedItem(_context, sessionId, _timeout);
+            bool locked;
+            TimeSpan lockAge;
+            object lockId, otherId;
+            SessionStateActions actions;
+            var storeData = _providerSession.GetItemExclusive(_context, sessionId, out locked, out lockAge, out lockId, out actions);
+            Assert.IsNull(_providerSession.GetItemExclusive(_context, sessionId, out locked, out lockAge, out otherId, out actions));
+            storeData.Items["cart"] = "3 books";
+            _providerSession.SetAndReleaseItemExclusive(_context, sessionId, storeData, lockId, false);
+            storeData = _providerSession.GetItem(_context, sessionId, out locked, out lockAge, out lockId, out actions);
+            Assert.AreEqual("3 books", storeData.Items["cart"]);
+            _providerSession.RemoveItem(_context, sessionId, lockId, storeData);
+        }
+
         [Test]
         public void SetItemExpireCallback()
         {
