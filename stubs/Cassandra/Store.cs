@@ -89,7 +89,9 @@ namespace Cassandra
             lock (_rows)
             {
                 RemoveWhere(r => false);
-                return _rows.Values.Select(r => (IDictionary<string, object>)new Dictionary<string, object>(r.Values)).ToList();
+                // A stored row's values are never changed in place (an upsert replaces them), so
+                // they are handed out without a copy.
+                return _rows.Values.Select(r => (IDictionary<string, object>)r.Values).ToList();
             }
         }
 
