@@ -23,7 +23,6 @@ namespace Drasatro.WebPages.Account
         private void SendConfirmationEmail()
         {
             string username = Membership.GetUser().UserName;
-            string password = ChangeUserPassword.NewPassword;
             string receiverEmail = Membership.GetUser().Email;
 
             string fromEmail = ConfigurationManager.AppSettings["fromEmail"];
@@ -34,8 +33,8 @@ namespace Drasatro.WebPages.Account
             strBuild.Append(emailHeader);
 
             strBuild.Append(string.Format("Hello, {0}.<br />" +
-                                          "Your new password is: <span class=\"password\">{1}</span>",
-                                          HttpUtility.HtmlEncode(username), HttpUtility.HtmlEncode(password)));
+                                          "Your password has been changed.",
+                                          HttpUtility.HtmlEncode(username)));
 
             const string additionalText = "This e-mail was sent because someone changed a password to an account at <a href=\"http://www.myapp.example\">www.myapp.example</a>" +
                                           " registered to your e-mail address.";

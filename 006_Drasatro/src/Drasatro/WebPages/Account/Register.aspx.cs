@@ -24,7 +24,6 @@ namespace Drasatro.WebPages.Account
         private void SendValidatationEmail()
         {
             string username = RegisterUser.UserName;
-            string password = RegisterUser.Password;
             string receiverEmail = RegisterUser.Email;
 
             Guid id = (Guid)Membership.GetUser(username).ProviderUserKey;
@@ -41,9 +40,8 @@ namespace Drasatro.WebPages.Account
             strBuild.Append(string.Format("<a href='{0}'>{0}</a><br /><br />", link));
             strBuild.Append("If your e-mail client does not allow links then copy & paste the above url into your browser address bar.");
 
-            strBuild.Append(string.Format("<br /><br />Username: <span class=\"username\">{0}</span><br />" +
-                                          "Password: <span class=\"password\">{1}</span>",
-                                          HttpUtility.HtmlEncode(username), HttpUtility.HtmlEncode(password)));
+            strBuild.Append(string.Format("<br /><br />Username: <span class=\"username\">{0}</span>",
+                                          HttpUtility.HtmlEncode(username)));
 
             const string additionalText = "This e-mail was sent because someone registered an user account at <a href=\"http://www.myapp.example\">www.myapp.example</a>"+
                                           " using this e-mail address.";
