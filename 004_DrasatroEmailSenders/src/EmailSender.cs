@@ -1,4 +1,6 @@
+using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Mail;
@@ -11,7 +13,12 @@ namespace Drasatro.EmailSenders
     {
         public void SendAsyncEmail(string from, string to, string password, string subject, string body)
         {
-            Thread thread = new Thread(()=> { SendEmail(to, from, password, subject, body); });
+            Thread thread = new Thread(()=>
+            {
+                // Nobody waits on this thread, and an exception left unhandled here ends the whole process.
+                try { SendEmail(to, from, password, subject, body); }
+                catch (Exception e) { Trace.TraceError("E-mail to {0} not sent: {1}", to, e); }
+            });
             thread.IsBackground = true;
             thread.Start();
             
@@ -23,13 +30,15 @@ namespace Drasatro.EmailSenders
                 message.Subject = subject;
                 message.Body = body;
                 message.IsBodyHtml = false;
-                SmtpClient client = new SmtpClient(ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.gmail.com");
-                client.EnableSsl = true;
-                NetworkCredential mailAuthentication = new NetworkCredential("mailsenderaccount", password);
-                client.Credentials = mailAuthentication;
-                client.Port = 587;
-                client.EnableSsl = true;
-                client.Send(message);
+                using (SmtpClient client = new SmtpClient(ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.gmail.com"))
+                {
+                    client.EnableSsl = true;
+                    NetworkCredential mailAuthentication = new NetworkCredential("mailsenderaccount", password);
+                    client.Credentials = mailAuthentication;
+                    client.Port = 587;
+                    client.EnableSsl = true;
+                    client.Send(message);
+                }
             }
         }
     }
