@@ -3,10 +3,10 @@
  * CassandraTableStorageDataSource from the connection string and replication factor that
  * Initialize sets, so Initialize must run first. Users are found by GetMd5Hash of the lower-cased
  * name together with ApplicationName. The inactive lists take all profiles, drop those whose names
- * appear in the store's active list, page the rest in memory with Take and Skip, and map each one
- * through GetProfileInfoFromEntity. Property reads and writes map three settings onto user_entity
- * fields, and a delete resets those fields and removes the online and activity entries but keeps
- * the user row.
+ * appear in the store's active list or that were active after the given date, page the rest in
+ * memory with Take and Skip, and map each one through GetProfileInfoFromEntity. Property reads and
+ * writes map three settings onto user_entity fields, and a delete resets those fields and removes
+ * the online and activity entries but keeps the user row.
  */
 namespace Drasatro.CassandraProviders.Cassandra
 {
@@ -121,11 +121,11 @@ namespace Drasatro.CassandraProviders.Cassandra
             // are compared to user_entity.Username by plain string equality.
             List<string> usernameActiveListsFounded = cassandraTableStorageDataSource.GetActiveProfiles(ApplicationName);
             // Loads every profile of this application into memory. The inactive set is every entry
-            // here whose name is not in the active list.
+            // here whose name is not in the active list and that was last active by the date.
             IEnumerable<user_entity> userEntities = cassandraTableStorageDataSource.GetAllProfiles(ApplicationName);
-            // An entity stays only if its name has no remaining match in the active list; the date
-            // and authentication option play no part in this choice.
-            userEntities = GetInactiveProfiles(userEntities, usernameActiveListsFounded);
+            // An entity stays only if its name has no remaining match in the active list and its
+            // last activity is on or before the date; the authentication option plays no part.
+            userEntities = GetInactiveProfiles(userEntities, usernameActiveListsFounded, userInactiveSinceDate);
 
             // We delete all the usernames of inactives users
             var inactiveUsernames = userEntities.Select(x => x.Username).ToArray();
@@ -304,7 +304,7 @@ namespace Drasatro.CassandraProviders.Cassandra
             // whose name is not in that list counts as inactive.
             List<string> usernameActiveListsFounded = cassandraTableStorageDataSource.FindActiveProfilesByUserName(usernameToMatch, ApplicationName);
             IEnumerable<user_entity> userEntities = cassandraTableStorageDataSource.FindUserProfiles(usernameToMatch, ApplicationName);
-            userEntities = GetInactiveProfiles(userEntities, usernameActiveListsFounded);
+            userEntities = GetInactiveProfiles(userEntities, usernameActiveListsFounded, userInactiveSinceDate);
 
             var profiles = new ProfileInfoCollection();
             // totalRecords counts every inactive match before paging, so callers can work out the
@@ -410,7 +410,7 @@ namespace Drasatro.CassandraProviders.Cassandra
             IEnumerable<user_entity> userEntities = cassandraTableStorageDataSource.GetAllProfiles(ApplicationName);
             // After this, userEntities is a materialized list, so the Count and Take/Skip below
             // walk it in memory.
-            userEntities = GetInactiveProfiles(userEntities, usernameActiveListsFounded);
+            userEntities = GetInactiveProfiles(userEntities, usernameActiveListsFounded, userInactiveSinceDate);
 
             var profiles = new ProfileInfoCollection();
             // Total of all inactive profiles, before paging.
@@ -791,13 +791,17 @@ namespace Drasatro.CassandraProviders.Cassandra
         /// <param name="usernameActiveListsFounded">
         /// The username active lists founded.
         /// </param>
+        /// <param name="userInactiveSinceDate">
+        /// The date on or before which the last activity of an inactive profile lies.
+        /// </param>
         /// <returns>
         /// The <see cref="IEnumerable"/>.
         /// </returns>
-        private IEnumerable<user_entity> GetInactiveProfiles(IEnumerable<user_entity> userEntities, List<string> usernameActiveListsFounded)
+        private IEnumerable<user_entity> GetInactiveProfiles(IEnumerable<user_entity> userEntities, List<string> usernameActiveListsFounded, DateTime userInactiveSinceDate)
         {
             // Each active name cancels exactly one entity with that name. Everything left
-            // unmatched is returned as inactive, in the input order.
+            // unmatched and last active on or before the date is returned as inactive, in the
+            // input order.
             var result = new List<user_entity>();
             foreach (user_entity userEntity in userEntities)
             {
@@ -811,9 +815,10 @@ namespace Drasatro.CassandraProviders.Cassandra
                     // fetched one.
                     usernameActiveListsFounded.Remove(userEntity.Username);
                 }
-                else
+                else if (userEntity.LastActivityDate <= userInactiveSinceDate)
                 {
-                    // An entity with no remaining active match is kept as inactive.
+                    // An entity with no remaining active match, last active by the date, is kept
+                    // as inactive.
                     result.Add(userEntity);
                 }            
             }

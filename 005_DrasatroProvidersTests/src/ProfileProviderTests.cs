@@ -56,6 +56,8 @@ namespace Drasatro.ProvidersTests
             AddDefaultUser(_userName, _email);
             System.Threading.Thread.Sleep(3000);
             AddDefaultUser("userdName", "email");
+            // Active 3 s ago is not inactive since yesterday.
+            Assert.AreEqual(0, _providerProfile.DeleteInactiveProfiles(ProfileAuthenticationOption.All, DateTime.Now.AddDays(-1)));
 
             int deletedNumber = _providerProfile.DeleteInactiveProfiles(ProfileAuthenticationOption.All, DateTime.Now);
             System.Threading.Thread.Sleep(3000);
