@@ -177,6 +177,12 @@ namespace Drasatro.CassandraTableStorage
 
                     var index2 = username.IndexOf("@");
 
+                    // A stored e-mail without an at sign has no domain to match.
+                    if (index2 == -1)
+                    {
+                        continue;
+                    }
+
                     var name = username.Remove(index2);
                     var domain = username.Remove(0, index2 + 1);
 
