@@ -631,7 +631,7 @@ namespace Drasatro.ProvidersTests
 
         /// <summary>
         /// With question-and-answer turned off in a fresh provider, `GetPassword` returns the
-        /// original password for the supplied answer.
+        /// original password for a wrong answer.
         /// </summary>
         [Test]
         public void GetPassword_WrongPasswordAnswer_NotRequiresQuestionAndAnswer()
@@ -641,7 +641,7 @@ namespace Drasatro.ProvidersTests
             _providerMembership.Initialize("CustomMembershipProvider", _conf);
 
             AddDefaultUser(_userName, _email);
-            var password = _providerMembership.GetPassword(_userName, _passwordAnswer);
+            var password = _providerMembership.GetPassword(_userName, "passwordAnswerWrong");
             Assert.AreEqual(_password, password);
             _providerMembership.DeleteUser(_userName, true);
         }
