@@ -233,7 +233,7 @@ namespace Drasatro.CassandraTableStorage
 
         public void DeleteRole(string roleName, string applicationName)
         {
-            _tableStorageServiceContext.Roles.Where(x => x.role_name == roleName && x.application_name == applicationName).Delete().Execute();
+            _tableStorageServiceContext.Roles.Where(x => x.RoleName == roleName && x.ApplicationName == applicationName).Delete().Execute();
         }
 
         public IEnumerable<role_user_entity> FindUsersInRole(string roleName, string applicationName, string userNameToMatch)
@@ -256,7 +256,7 @@ namespace Drasatro.CassandraTableStorage
 
         public IEnumerable<role_entity> GetAllRoles(string applicationName)
         {
-            return _tableStorageServiceContext.Roles.Where(x => x.application_name == applicationName).Execute().ToList();
+            return _tableStorageServiceContext.Roles.Where(x => x.ApplicationName == applicationName).Execute().ToList();
         }
 
         public IEnumerable<role_user_entity> GetRolesForUser(string userName, string applicationName)
@@ -290,7 +290,7 @@ namespace Drasatro.CassandraTableStorage
         public bool RoleExists(string roleName, string applicationName)
         {
             return _tableStorageServiceContext.Roles.Where(
-                x => x.role_name == roleName && x.application_name == applicationName).Execute().ToList().Count() > 0;
+                x => x.RoleName == roleName && x.ApplicationName == applicationName).Execute().ToList().Count() > 0;
         }
 
         public int GetNumberAllProfiles(string applicationName)

@@ -121,7 +121,7 @@ namespace Drasatro.CassandraProviders.Cassandra
                 throw new ProviderException("Role name already exists.");
             }
 
-            cassandraTableStorageDataSource.Insert(new role_entity { role_name = roleName, application_name = this.ApplicationName });
+            cassandraTableStorageDataSource.Insert(new role_entity { RoleName = roleName, ApplicationName = this.ApplicationName });
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace Drasatro.CassandraProviders.Cassandra
         /// </summary>
         public override string[] GetAllRoles()
         {
-            return this.NewDataSource().GetAllRoles(this.ApplicationName).Select(x => x.role_name).ToArray();
+            return this.NewDataSource().GetAllRoles(this.ApplicationName).Select(x => x.RoleName).ToArray();
         }
 
         /// <summary>

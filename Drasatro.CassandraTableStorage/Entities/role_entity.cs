@@ -7,14 +7,14 @@ namespace Drasatro.CassandraTableStorage.Entities
     {
         [PartitionKey(0)]
         [Column("role_name")]
-        public string role_name
+        public string RoleName
         {
             get;
             set;
         }
 
         [ClusteringKey(1), Column("application_name")]
-        public string application_name
+        public string ApplicationName
         {
             get;
             set;
