@@ -158,7 +158,7 @@ namespace Drasatro.CassandraTableStorage
         
         public IEnumerable<user_entity> FindUsersByEmail(string emailToMatch, string applicationName)
         {
-            string username, email, emailDomainToMatch;
+            string storedEmail, emailNameToMatch, emailDomainToMatch;
 
             List<string> usernameListsFounded = new List<string>();
 
@@ -166,27 +166,27 @@ namespace Drasatro.CassandraTableStorage
 
             if (index != -1)
             {
-                email = emailToMatch.Remove(emailToMatch.IndexOf("@"));
+                emailNameToMatch = emailToMatch.Remove(emailToMatch.IndexOf("@"));
                 emailDomainToMatch = emailToMatch.Remove(0, emailToMatch.IndexOf("@") + 1);
 
                 var queryResult = _tableStorageServiceContext.GetEmailsFromUsers(applicationName);
 
                 foreach(var q in queryResult)
                 {
-                    username = q.GetValue<string>("email");
+                    storedEmail = q.GetValue<string>("email");
 
-                    var index2 = username.IndexOf("@");
+                    var storedAtIndex = storedEmail.IndexOf("@");
 
                     // A stored e-mail without an at sign has no domain to match.
-                    if (index2 == -1)
+                    if (storedAtIndex == -1)
                     {
                         continue;
                     }
 
-                    var name = username.Remove(index2);
-                    var domain = username.Remove(0, index2 + 1);
+                    var name = storedEmail.Remove(storedAtIndex);
+                    var domain = storedEmail.Remove(0, storedAtIndex + 1);
 
-                    if (name.Contains(email) && domain == emailDomainToMatch)
+                    if (name.Contains(emailNameToMatch) && domain == emailDomainToMatch)
                     {
                         usernameListsFounded.Add(q.GetValue<string>("username"));
                     }
@@ -198,9 +198,9 @@ namespace Drasatro.CassandraTableStorage
 
                 foreach (var q in queryResult)
                 {
-                    var email1 = q.GetValue<string>("email");
+                    storedEmail = q.GetValue<string>("email");
 
-                    if (email1.Contains(emailToMatch))
+                    if (storedEmail.Contains(emailToMatch))
                     {
                         usernameListsFounded.Add(q.GetValue<string>("username"));
                     }

@@ -162,7 +162,7 @@ namespace Drasatro.CassandraTableStorage
 
         #region Private
 
-        private void ConnectToCluster(string nodeAdress)
+        private void ConnectToCluster(string nodeAddress)
         {
             if (_cluster == null)
             {
@@ -171,7 +171,7 @@ namespace Drasatro.CassandraTableStorage
                     if (_cluster == null)
                     {
                         _cluster = Cluster.Builder()
-                        .AddContactPoint(nodeAdress)
+                        .AddContactPoint(nodeAddress)
                         .WithRetryPolicy(DowngradingConsistencyRetryPolicy.Instance)
                         .WithReconnectionPolicy(new ConstantReconnectionPolicy(100))
                         .WithDefaultKeyspace("cassandraprovider")

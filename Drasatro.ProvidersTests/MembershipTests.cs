@@ -268,7 +268,7 @@ namespace Drasatro.ProvidersTests
 		/// true removes both.
 		/// </summary>
 		[Test]
-		public void DeleteUser_IsOnDatabase_NotDeletePhisically_IsOnRole()
+		public void DeleteUser_IsOnDatabase_NotDeletePhysically_IsOnRole()
 		{
 			AddDefaultUser (_userName, _email);
 			string  roleName = "writer";
@@ -302,7 +302,7 @@ namespace Drasatro.ProvidersTests
 		/// for good.
 		/// </summary>
 		[Test]
-		public void DeleteUser_IsOnDatabaseNotDeletePhisically()
+		public void DeleteUser_IsOnDatabaseNotDeletePhysically()
 		{
 			AddDefaultUser (_userName, _email);
 			_providerMembership.DeleteUser (_userName, false);

@@ -26,7 +26,7 @@ namespace Drasatro.ProvidersTests
         }
 
         [Test]
-        public void DeleteInactiveProfiles_SreActive_NotDelete()
+        public void DeleteInactiveProfiles_AreActive_NotDelete()
         {
             // Arrange
             int inactive = _providerProfile.GetNumberOfInactiveProfiles(ProfileAuthenticationOption.All, DateTime.Now);

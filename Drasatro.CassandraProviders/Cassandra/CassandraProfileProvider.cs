@@ -147,18 +147,18 @@ namespace Drasatro.CassandraProviders.Cassandra
         public override int DeleteProfiles(ProfileInfoCollection profiles)
         {
             // Just convert the profiles in string array and use an existing method.
-            string[] longitud = new string[profiles.Count];
-            // i is the next write slot in longitud. Each ProfileInfo fills one slot, so i ends
+            string[] usernames = new string[profiles.Count];
+            // i is the next write slot in usernames. Each ProfileInfo fills one slot, so i ends
             // equal to profiles.Count.
             int i = 0;
             foreach (ProfileInfo pi in profiles)
             {
-                longitud[i++] = pi.UserName;
+                usernames[i++] = pi.UserName;
             }
 
             // Reuses the name-based overload, so both delete paths apply the same field reset and
             // return the same kind of count.
-            return DeleteProfiles(longitud);
+            return DeleteProfiles(usernames);
         }
 
         /// <summary>
@@ -489,10 +489,10 @@ namespace Drasatro.CassandraProviders.Cassandra
             var cassandraTableStorageDataSource = new CassandraTableStorageDataSource(_connectionString, _replicationFactor);
             // The inactive count comes from two store counts rather than from loading profiles.
             var numberActiveProfiles = cassandraTableStorageDataSource.GetNumberActiveProfiles(ApplicationName);
-            var numberALlProfiles = cassandraTableStorageDataSource.GetNumberAllProfiles(ApplicationName);
+            var numberAllProfiles = cassandraTableStorageDataSource.GetNumberAllProfiles(ApplicationName);
 
             // Example: 120 profiles with 45 active gives 75.
-            return numberALlProfiles - numberActiveProfiles;
+            return numberAllProfiles - numberActiveProfiles;
         }
 
         /// <summary>
@@ -845,7 +845,7 @@ namespace Drasatro.CassandraProviders.Cassandra
         /// <summary>
         /// Builds the same ProfileInfo as GetProfileInfoFromEntity but with a size of 0.
         /// </summary>
-        private ProfileInfo GetProfileInfoFromUserEnity(user_entity userEntity)
+        private ProfileInfo GetProfileInfoFromUserEntity(user_entity userEntity)
         {
             return new ProfileInfo(userEntity.Username, false, userEntity.LastActivityDate.DateTime, userEntity.LastProfileUpdatedDate.DateTime, 0);
         }

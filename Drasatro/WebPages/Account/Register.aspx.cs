@@ -21,7 +21,7 @@ namespace Drasatro.WebPages.Account
         /// <summary>
         /// Send user validation email.
         /// </summary>
-        private void SendValidatationEmail()
+        private void SendValidationEmail()
         {
             string username = RegisterUser.UserName;
             string receiverEmail = RegisterUser.Email;
@@ -62,7 +62,7 @@ namespace Drasatro.WebPages.Account
         /// <param name="e">Event arguments.</param>
         protected void RegisterUser_CreatedUser(object sender, EventArgs e)
         {
-            this.SendValidatationEmail();
+            this.SendValidationEmail();
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Drasatro.WebPages.Admin
     {
         const int pageSize = 25;
 
-        int totalUsers;
+        int totalRoles;
 
         int totalPages;
 
@@ -24,9 +24,9 @@ namespace Drasatro.WebPages.Admin
         {
             ArrayList roles = new ArrayList(Roles.GetAllRoles());
 
-            this.totalUsers = roles.Count;
+            this.totalRoles = roles.Count;
 
-            this.totalPages = ((this.totalUsers - 1) / pageSize) + 1;
+            this.totalPages = ((this.totalRoles - 1) / pageSize) + 1;
 
             if (this.currentPage > this.totalPages)
             {
@@ -52,7 +52,7 @@ namespace Drasatro.WebPages.Admin
                 this.PreviousButton.Visible = !(this.currentPage == 1);
 
                 // If there are no roles, don't show the navigation panel.
-                this.NavigationPanel.Visible = (this.totalUsers > 0) ? true : false;
+                this.NavigationPanel.Visible = (this.totalRoles > 0) ? true : false;
             }
         }
 
