@@ -59,9 +59,7 @@ namespace Drasatro.CassandraTableStorage
 
         public int GetNumberOfUsersOnline(DateTimeOffset compareTime, string applicationName)
         {
-            var online = _tableStorageServiceContext.GetNumberOfUsersOnline(applicationName);
-
-            return online;
+            return _tableStorageServiceContext.GetNumberOfUsersOnline(applicationName);
         }
 
         public void Delete(user_entity itemToDelete)
@@ -98,31 +96,23 @@ namespace Drasatro.CassandraTableStorage
 
         public IEnumerable<user_online_entity> GetOnlineUsers(DateTimeOffset compareTime, string applicationName)
         {
-            var users = _tableStorageServiceContext.UsersOnLine.Where(x => x.ApplicationName == applicationName).Execute().ToList();
-
-            return users;
+            return _tableStorageServiceContext.UsersOnLine.Where(x => x.ApplicationName == applicationName).Execute().ToList();
         }
 
         public IEnumerable<user_entity> GetUser(string partitionKey, string applicationName)
         {
-            var users = _tableStorageServiceContext.Users.Where(x => x.PartitionKey == partitionKey && x.ApplicationName == applicationName).Execute().ToList();
-
-            return users;
+            return _tableStorageServiceContext.Users.Where(x => x.PartitionKey == partitionKey && x.ApplicationName == applicationName).Execute().ToList();
         }
 
         // Membership methods
         public IEnumerable<user_entity> GetUsers(string applicationName)
         {
-            var users = _tableStorageServiceContext.Users.Where(x => x.ApplicationName == applicationName && x.IsDeleted == false).Execute().ToList();
-
-            return users;
+            return _tableStorageServiceContext.Users.Where(x => x.ApplicationName == applicationName && x.IsDeleted == false).Execute().ToList();
         }
 
         public IEnumerable<user_entity> GetUsersByEmail(string emailToMatch, string applicationName)
         {
-            var users = _tableStorageServiceContext.Users.Where(x => x.ApplicationName == applicationName && x.Email == emailToMatch && x.IsDeleted == false).Execute().ToList();
-
-            return users;
+            return _tableStorageServiceContext.Users.Where(x => x.ApplicationName == applicationName && x.Email == emailToMatch && x.IsDeleted == false).Execute().ToList();
         }
 
         public void Insert(user_entity newItem, int userIsOnlineTimeWindow, int userIsActiveTimeWindow)
@@ -337,16 +327,12 @@ namespace Drasatro.CassandraTableStorage
 
         public List<string> GetActiveProfiles(string applicationName)
         {
-            var list = _tableStorageServiceContext.UsersActive.Where(x => x.ApplicationName == applicationName).Execute().Select(x => x.Username).ToList();
-
-            return list;
+            return _tableStorageServiceContext.UsersActive.Where(x => x.ApplicationName == applicationName).Execute().Select(x => x.Username).ToList();
         }
 
         public IEnumerable<user_entity> GetAllProfiles(string applicationName)
         {
-            var users = _tableStorageServiceContext.Users.Where(x => x.ApplicationName == applicationName && x.IsProfileDeleted == false).Execute().ToList();
-
-            return users;
+            return _tableStorageServiceContext.Users.Where(x => x.ApplicationName == applicationName && x.IsProfileDeleted == false).Execute().ToList();
         }
 
         public void Delete(user_active_entity itemToDelete)

@@ -197,23 +197,12 @@ namespace Drasatro.CassandraTableStorage
 
         private void MakeTables()
         {
-            Table<user_entity> tableUsers = _session.GetTable<user_entity>();
-            tableUsers.CreateIfNotExists();
-
-            Table<role_entity> tableRoles = _session.GetTable<role_entity>();
-            tableRoles.CreateIfNotExists();
-
-            Table<session_state_entity> tableSessions = _session.GetTable<session_state_entity>();
-            tableSessions.CreateIfNotExists();
-
-            Table<user_online_entity> tableUsersOnLine = _session.GetTable<user_online_entity>();
-            tableUsersOnLine.CreateIfNotExists();
-
-            Table<user_active_entity> tableUsersActive = _session.GetTable<user_active_entity>();
-            tableUsersActive.CreateIfNotExists();
-
-            Table<role_user_entity> tableRolesUser = _session.GetTable<role_user_entity>();
-            tableRolesUser.CreateIfNotExists();
+            _session.GetTable<user_entity>().CreateIfNotExists();
+            _session.GetTable<role_entity>().CreateIfNotExists();
+            _session.GetTable<session_state_entity>().CreateIfNotExists();
+            _session.GetTable<user_online_entity>().CreateIfNotExists();
+            _session.GetTable<user_active_entity>().CreateIfNotExists();
+            _session.GetTable<role_user_entity>().CreateIfNotExists();
         }
 
         #endregion

@@ -33,10 +33,8 @@ namespace Drasatro.EmailSenders
                 using (SmtpClient client = new SmtpClient(ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.gmail.com"))
                 {
                     client.EnableSsl = true;
-                    NetworkCredential mailAuthentication = new NetworkCredential("mailsenderaccount", password);
-                    client.Credentials = mailAuthentication;
+                    client.Credentials = new NetworkCredential("mailsenderaccount", password);
                     client.Port = 587;
-                    client.EnableSsl = true;
                     client.Send(message);
                 }
             }

@@ -778,8 +778,7 @@ namespace Drasatro.CassandraProviders.Cassandra
                 userEntitiesResult.Add(userEntity);
             }
 
-            var result = userEntitiesResult;
-            return result;
+            return userEntitiesResult;
         }
         
         /// <summary>

@@ -52,7 +52,7 @@ namespace Drasatro.WebPages.Admin
                 this.PreviousButton.Visible = !(this.currentPage == 1);
 
                 // If there are no roles, don't show the navigation panel.
-                this.NavigationPanel.Visible = (this.totalRoles > 0) ? true : false;
+                this.NavigationPanel.Visible = this.totalRoles > 0;
             }
         }
 
